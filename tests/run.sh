@@ -21,7 +21,7 @@ prepare() { # $1: the install folder's name
 answer_box() { # $1: the key that answers the box the remover shows
   local box
   box=$(timeout 20 xdotool search --sync --name "VAE-430 Demo" | head -1)
-  [ -n "$box" ] && xdotool key --window "$box" "$1"
+  if [ -n "$box" ]; then xdotool key --window "$box" "$1"; else kill $!; fi
   wait $!
   [ -n "$box" ]
 }
