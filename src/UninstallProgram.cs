@@ -80,10 +80,12 @@ namespace Vae430Demo
                 if (installDir.IndexOfAny(new char[] { '"', '%' }) < 0)
                 {
                     // The ping to localhost waits about one second so this remover can exit first
-                    // and release its own exe before rmdir removes the folder.
+                    // and release its own exe before rmdir removes the folder. cmd runs in the temp
+                    // folder, as a current directory inside the install folder would keep it in use.
                     ProcessStartInfo cleanup = new ProcessStartInfo(
                         "cmd.exe",
-                        "/c ping -n 2 127.0.0.1 >nul & rmdir /s /q \"" + installDir + "\"");
+                        "/c ping -n 2 127.0.0.1 >nul & rmdir /s /q \"" + Path.GetFullPath(installDir) + "\"");
+                    cleanup.WorkingDirectory = Path.GetTempPath();
                     cleanup.CreateNoWindow = true;
                     cleanup.UseShellExecute = false;
                     cleanup.WindowStyle = ProcessWindowStyle.Hidden;

@@ -48,6 +48,12 @@ confirmation_no_keeps_all() {
     && [ -f "$dir/Uninstall.exe" ] && [ -e "$link" ] && [ -e "$HOME/$key" ]
 }
 
+confirmation_yes_from_its_folder() {
+  prepare demo
+  (cd "$dir" && PATH=$stubs:$PATH exec mono Uninstall.exe) &
+  answer_box Return && sleep 3 && [ ! -e "$dir" ] && [ ! -e "$link" ]
+}
+
 failure_notice_without_cmd() {
   prepare demo
   PATH=/usr/bin:/bin mono "$dir/Uninstall.exe" "$dir" --yes &
@@ -62,6 +68,7 @@ percent_folder_keeps_itself() {
 
 check "silent removal" silent_removal
 check "confirmation: No keeps everything" confirmation_no_keeps_all
+check "confirmation: Yes, started from its folder, removes it" confirmation_yes_from_its_folder
 check "failure notice without cmd.exe" failure_notice_without_cmd
 check "a folder with % keeps itself and its remover" percent_folder_keeps_itself
 echo "$passed passed, $failed failed"
